@@ -182,16 +182,12 @@ namespace VCPEnable {
 
         [PermissionSet(SecurityAction.Demand, Name = "FullTrust")]
         protected override void WndProc(ref Message aMessage) {
-            // Work starts only when EnableConnected.Enable is true; if it is false, the all and
-            // filtered passes never rerun on device changes even when they are enabled.
             if (aMessage.Msg == WM_DEVICECHANGE) {
-                if (EnableConnected.Enable) {
-                    // WParam carries the event code, and only NodesChanged (0x0007) triggers a
-                    // pass; arrival and removal codes are passed on untouched.
-                    DeviceEvent eventType = (DeviceEvent)aMessage.WParam.ToInt32();
-                    if (eventType == DeviceEvent.NodesChanged) {
-                        AutoCheckVCPs();
-                    }
+                // WParam carries the event code, and only NodesChanged (0x0007) triggers a
+                // pass; arrival and removal codes are passed on untouched.
+                DeviceEvent eventType = (DeviceEvent)aMessage.WParam.ToInt32();
+                if (eventType == DeviceEvent.NodesChanged) {
+                    AutoCheckVCPs();
                 }
             }
             // base.WndProc is called for every message, so the form still gets its normal handling
