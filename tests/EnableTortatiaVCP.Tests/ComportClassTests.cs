@@ -13,9 +13,6 @@ namespace EnableTortatiaVCP.Tests
 {
     public class ComportClassTests
     {
-        const int NodesChanged = 0x0007;
-        const int Arrival = 0x8000;
-
         /// <summary>
         /// A port map of every kind: COM2 is named like a conventional port but claimed by a
         /// Prolific instance.
@@ -73,11 +70,11 @@ namespace EnableTortatiaVCP.Tests
                     TestRegistry.Port(@"\Device\VCP1", "COM7");
                     Marshal.WriteInt32(header, 12);
                     Marshal.WriteInt32(header, 4, (int)ComportClass.DeviceType.Volume);
-                    TestRegistry.SendDeviceChange(form, Arrival, header);
+                    TestRegistry.SendDeviceChange(form, TestRegistry.Arrival, header);
                     Assert.Empty(events);
 
                     Marshal.WriteInt32(header, 4, (int)ComportClass.DeviceType.Port);
-                    TestRegistry.SendDeviceChange(form, Arrival, header);
+                    TestRegistry.SendDeviceChange(form, TestRegistry.Arrival, header);
                     Assert.Single(events);
                     Assert.Equal(7, events[0][0].Length);
                     Assert.Equal(new[] { new[] { "7 FTDI" }, new string[0] }, events[0].Skip(1));
@@ -88,7 +85,7 @@ namespace EnableTortatiaVCP.Tests
                 }
 
                 Registry.LocalMachine.OpenSubKey(TestRegistry.PortMap, true).DeleteValue(@"\Device\VCP1");
-                TestRegistry.SendDeviceChange(form, NodesChanged, IntPtr.Zero);
+                TestRegistry.SendDeviceChange(form, TestRegistry.NodesChanged, IntPtr.Zero);
                 Stopwatch waited = Stopwatch.StartNew();
                 while (waited.ElapsedMilliseconds < 12000 && events.Count < 2)
                     Thread.Sleep(50);

@@ -7,9 +7,6 @@ namespace EnableTortatiaVCP.Tests
 {
     public class Form1Tests
     {
-        const int NodesChanged = 0x0007;
-        const int Arrival = 0x8000;
-
         static Form1 ShowForm()
         {
             Form1 form = new Form1();
@@ -46,13 +43,13 @@ namespace EnableTortatiaVCP.Tests
             {
                 Button button = (Button)form.Controls["button3"];
                 button.PerformClick();
-                Assert.Equal(new[] { 20, 20, 16 }, new[] { TestRegistry.ConfigData("A"), TestRegistry.ConfigData("B"), TestRegistry.ConfigData("C") });
+                Assert.Equal(new[] { 20, 20, 16 }, TestRegistry.ConfigData("A", "B", "C"));
                 Assert.Equal("Added 2 ports", Status(form));
 
                 TestRegistry.Adapter("C", "0600", 20);
                 button.PerformClick();
                 Assert.Equal("Added 2 ports", Status(form));
-                Assert.Equal(20, TestRegistry.ConfigData("C"));
+                Assert.Equal(new[] { 20 }, TestRegistry.ConfigData("C"));
             }
         }
 
@@ -66,11 +63,11 @@ namespace EnableTortatiaVCP.Tests
             TestRegistry.Listed("A", "C");
             using (Form1 form = ShowForm())
             {
-                TestRegistry.SendDeviceChange(form, Arrival, IntPtr.Zero);
-                Assert.Equal(16, TestRegistry.ConfigData("A"));
+                TestRegistry.SendDeviceChange(form, TestRegistry.Arrival, IntPtr.Zero);
+                Assert.Equal(new[] { 16 }, TestRegistry.ConfigData("A"));
 
-                TestRegistry.SendDeviceChange(form, NodesChanged, IntPtr.Zero);
-                Assert.Equal(new[] { 20, 16, 16 }, new[] { TestRegistry.ConfigData("A"), TestRegistry.ConfigData("B"), TestRegistry.ConfigData("C") });
+                TestRegistry.SendDeviceChange(form, TestRegistry.NodesChanged, IntPtr.Zero);
+                Assert.Equal(new[] { 20, 16, 16 }, TestRegistry.ConfigData("A", "B", "C"));
                 Assert.Equal("Added 1 port", Status(form));
             }
         }

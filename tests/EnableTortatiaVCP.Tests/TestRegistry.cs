@@ -19,6 +19,8 @@ namespace EnableTortatiaVCP.Tests
         public const string Instances = @"SYSTEM\ControlSet001\Enum\USB\VID_0403&PID_6001";
         public const string BusList = @"SYSTEM\ControlSet001\services\FTDIBUS\Enum";
         public const string PortMap = @"HARDWARE\DEVICEMAP\SERIALCOMM";
+        public const int NodesChanged = 0x0007;
+        public const int Arrival = 0x8000;
 
         static TestRegistry()
         {
@@ -56,10 +58,9 @@ namespace EnableTortatiaVCP.Tests
             }
         }
 
-        public static int ConfigData(string name)
+        public static int[] ConfigData(params string[] names)
         {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Instances + @"\" + name + @"\Device Parameters"))
-                return Convert.ToInt32(key.GetValue("ConfigData"));
+            return Array.ConvertAll(names, name => Convert.ToInt32(Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + Instances + @"\" + name + @"\Device Parameters", "ConfigData", null)));
         }
 
         public static void Port(string device, string comName)

@@ -8,15 +8,8 @@ namespace EnableTortatiaVCP.Tests
 {
     public class VCPEnableClassTests
     {
-        const int NodesChanged = 0x0007;
-
         static readonly EnableVCPStatus AllOn = new EnableVCPStatus { Enable = true, OnOff = true };
         static readonly EnableConnectVCPStatus ConnectedOff = new EnableConnectVCPStatus { Enable = false };
-
-        static int[] ConfigData(params string[] names)
-        {
-            return Array.ConvertAll(names, TestRegistry.ConfigData);
-        }
 
         [Fact]
         public void ConstructorWithTheAllPassOnSwitchesEveryInstance()
@@ -27,7 +20,7 @@ namespace EnableTortatiaVCP.Tests
             using (Form form = new Form())
             {
                 new VCPEnableClass(form, AllOn, ConnectedOff);
-                Assert.Equal(new[] { 20, 20 }, ConfigData("A", "B"));
+                Assert.Equal(new[] { 20, 20 }, TestRegistry.ConfigData("A", "B"));
             }
         }
 
@@ -45,7 +38,7 @@ namespace EnableTortatiaVCP.Tests
                 Assert.Equal(0, vcp.EnableVCPPorts());
                 Assert.Equal(2, vcp.DisableVCPPorts());
                 Assert.Equal(0, vcp.SetAllVCPPorts(false));
-                Assert.Equal(new[] { 16, 16 }, ConfigData("A", "B"));
+                Assert.Equal(new[] { 16, 16 }, TestRegistry.ConfigData("A", "B"));
             }
         }
 
@@ -62,13 +55,13 @@ namespace EnableTortatiaVCP.Tests
             {
                 VCPEnableClass vcp = new VCPEnableClass(form, new EnableVCPStatus(), ConnectedOff);
                 Assert.Equal(2, vcp.SetConnectedVCPPorts(true));
-                Assert.Equal(new[] { 20, 20, 20, 16 }, ConfigData("A", "B", "C", "D"));
+                Assert.Equal(new[] { 20, 20, 20, 16 }, TestRegistry.ConfigData("A", "B", "C", "D"));
                 Assert.False(vcp.EnableSingleVCPPort());
 
                 vcp.DisableVCPPorts();
                 Assert.True(vcp.EnableSingleVCPPort());
-                Assert.Equal(new[] { 20, 16, 16 }, ConfigData("A", "B", "C"));
-                Assert.Equal(16, TestRegistry.ConfigData("D"));
+                Assert.Equal(new[] { 20, 16, 16 }, TestRegistry.ConfigData("A", "B", "C"));
+                Assert.Equal(new[] { 16 }, TestRegistry.ConfigData("D"));
             }
         }
 
@@ -88,9 +81,9 @@ namespace EnableTortatiaVCP.Tests
                 List<int[]> events = new List<int[]>();
                 vcp.ChangedVCPEvent = (enabled, disabled) => events.Add(new[] { enabled, disabled });
 
-                TestRegistry.SendDeviceChange(form, NodesChanged, IntPtr.Zero);
+                TestRegistry.SendDeviceChange(form, TestRegistry.NodesChanged, IntPtr.Zero);
                 Assert.Equal(new[] { new[] { 2, 2 } }, events);
-                Assert.Equal(new[] { 16, 16, 20 }, ConfigData("A", "B", "C"));
+                Assert.Equal(new[] { 16, 16, 20 }, TestRegistry.ConfigData("A", "B", "C"));
             }
         }
 
@@ -107,10 +100,10 @@ namespace EnableTortatiaVCP.Tests
                 vcp.ChangedVCPEvent = (enabled, disabled) => events.Add(new[] { enabled, disabled });
 
                 TestRegistry.Adapter("B", "0600", 16);
-                TestRegistry.SendDeviceChange(form, NodesChanged, IntPtr.Zero);
-                TestRegistry.SendDeviceChange(form, NodesChanged, IntPtr.Zero);
+                TestRegistry.SendDeviceChange(form, TestRegistry.NodesChanged, IntPtr.Zero);
+                TestRegistry.SendDeviceChange(form, TestRegistry.NodesChanged, IntPtr.Zero);
                 Assert.Equal(new[] { new[] { 1, 0 } }, events);
-                Assert.Equal(new[] { 20, 20 }, ConfigData("A", "B"));
+                Assert.Equal(new[] { 20, 20 }, TestRegistry.ConfigData("A", "B"));
             }
         }
     }
