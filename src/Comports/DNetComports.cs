@@ -99,7 +99,7 @@ namespace Comports
         private static System.Object CheckLocker = new System.Object();
 
 
-        private static System.Timers.Timer aTimer;
+        private System.Timers.Timer aTimer;
 
         private TComPort[] TNewComports;
         private TComPort[] TRemovedComports;
@@ -274,6 +274,8 @@ namespace Comports
 
             parent.HandleCreated += new EventHandler(OnHandleCreated);
             parent.HandleDestroyed += new EventHandler(OnHandleDestroyed);
+            if (parent.IsHandleCreated)
+                AssignHandle(parent.Handle);
 
             UpdatingEnabled = true;
             Ports.Clear();
@@ -289,6 +291,7 @@ namespace Comports
             aTimer.Stop();
             aTimer.Interval = ComportClass.CheckInterval;
             aTimer.Elapsed += OnTimedEvent;
+            aTimer.SynchronizingObject = parent;
             ComportIntervalCheckEnabled = true;
             aTimer.Start();
 
@@ -314,6 +317,7 @@ namespace Comports
             if (Key != null)
             {
                 tempString = (string)Key.GetValue("PortName", "");
+                Key.Close();
                 if (tempString.IndexOf("COM") == 0)
                 {
                     tempString = tempString.Remove(0, 3);
@@ -352,6 +356,7 @@ namespace Comports
                     PortFound = tempString.IndexOf("COM" + ComNr.ToString()) == 0;
                     i++;
                 }
+                Key.Close();
             }
 
             return PortFound;
@@ -400,6 +405,7 @@ namespace Comports
                     RegPath = (string)Key.GetValue(i.ToString(), "");
 
                 }
+                Key.Close();
             }
 
             return (TComPort[])Ports.ToArray(typeof(TComPort));
@@ -588,6 +594,7 @@ namespace Comports
                             Ports.Add(Port);
                         }
                     }
+                    Key.Close();
                     Ports.Sort();
                     CurrentComPorts = (TComPort[])Ports.ToArray(typeof(TComPort));
 
@@ -624,6 +631,7 @@ namespace Comports
         internal void OnHandleCreated(object sender, EventArgs e)
         {
             AssignHandle(((Form)sender).Handle);
+            aTimer.Start();
         }
 
         /// <summary>
@@ -632,6 +640,7 @@ namespace Comports
         internal void OnHandleDestroyed(object sender, EventArgs e)
         {
             ReleaseHandle();
+            aTimer.Stop();
         }
 
 
@@ -769,6 +778,7 @@ namespace Comports
 
                         i++;
                     }
+                    Key.Close();
                 }
             }
             FindComports();
@@ -825,6 +835,7 @@ namespace Comports
                             }
                         }
                     }
+                    Key.Close();
                 }
             }
             FindComports();
@@ -857,6 +868,7 @@ namespace Comports
                             if (i < RegValues.Length)
                                 Dump = Dump + "\r\n";
                         }
+                        key.Close();
                         return Dump;
                     }
                     return "Registry com-port dump failed";

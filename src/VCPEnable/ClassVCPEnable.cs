@@ -2,7 +2,7 @@
  * Switches the virtual serial port setting of adapter instances by rewriting the ConfigData value
  * under each instance's Device Parameters key to 20 (on) or 16 (off), and repeats this whenever
  * the form's window receives a node-change broadcast. VCPEnableClass attaches to the form's window
- * handle when the handle is created and releases it when the handle is destroyed, so broadcasts
+ * handle as soon as it has one and releases it when the handle is destroyed, so broadcasts
  * reach WndProc only while the form has a handle. Three settings structs, fixed at construction,
  * choose which passes run. One pass covers every instance under FTDIMainKey, one covers only
  * instances whose HardwareID has a given REV, and one covers only the instances listed under
@@ -122,6 +122,9 @@ namespace VCPEnable {
             // The window is subclassed only after the form has a handle; if the handle is
             // recreated, OnHandleCreated attaches to the new one.
             parent.HandleDestroyed += OnHandleDestroyed;
+            if (parent.IsHandleCreated) {
+                AssignHandle(parent.Handle);
+            }
 
             EnableAll = EnableAllVCPs;
             EnableConnected = EnableConnectedVCPs;
@@ -151,6 +154,9 @@ namespace VCPEnable {
 
             parent.HandleCreated += OnHandleCreated;
             parent.HandleDestroyed += OnHandleDestroyed;
+            if (parent.IsHandleCreated) {
+                AssignHandle(parent.Handle);
+            }
 
             EnableAll = EnableAllVCPs;
             EnableFiltered = EnableFilteredVCPs;
@@ -270,6 +276,7 @@ namespace VCPEnable {
 
                 // check current value.
                 ov = regStore.GetValue("ConfigData");
+                regStore.Close();
                 if (ov != null) {
                     cv = Convert.ToUInt32(ov);
 
@@ -286,12 +293,14 @@ namespace VCPEnable {
                         if (cv != nv) {
 
                             regStore = Registry.LocalMachine;
-                            RegistryKey setKey = regStore.CreateSubKey(RegString);
                             ret = true;
                             try {
-                                // Any exception from SetValue, such as missing write access, is
-                                // caught, and the instance is then not counted.
+                                // Any exception from opening the key for writing or from SetValue,
+                                // such as missing write access, is caught, and the instance is then
+                                // not counted.
+                                RegistryKey setKey = regStore.CreateSubKey(RegString);
                                 setKey.SetValue("ConfigData", nv, RegistryValueKind.DWord);
+                                setKey.Close();
                             } catch {
                                 ret = false;
                             }
@@ -330,6 +339,7 @@ namespace VCPEnable {
                     string tmp = String.Join("/r/n", (string[])ov);
                     flag = (tmp.IndexOf("REV_" + REV.ToString("X4")) >= 0);
                 }
+                regStore.Close();
                 if (flag) {
                     ov = null;
                     regStore = Registry.LocalMachine;
@@ -339,6 +349,7 @@ namespace VCPEnable {
                     regStore = regStore.OpenSubKey(RegString);
                     if (regStore != null) {
                         ov = regStore.GetValue("ConfigData");
+                        regStore.Close();
                     }
                 }
 
@@ -357,10 +368,11 @@ namespace VCPEnable {
                         if (cv != nv) {
 
                             regStore = Registry.LocalMachine;
-                            RegistryKey setKey = regStore.CreateSubKey(RegString);
                             ret = true;
                             try {
+                                RegistryKey setKey = regStore.CreateSubKey(RegString);
                                 setKey.SetValue("ConfigData", nv, RegistryValueKind.DWord);
+                                setKey.Close();
                             } catch {
                                 ret = false;
                             }
@@ -471,11 +483,13 @@ namespace VCPEnable {
                                 st1 = st1.Remove(0, (st1.IndexOf(@"\") + 1));
                             }
                             if (SetVCPState(st1, true)) {
+                                rk.Close();
                                 return (true);
                             }
                         }
                     }
                 }
+                rk.Close();
             }
 
             return (false);
@@ -581,6 +595,7 @@ namespace VCPEnable {
                         }
                     }
                 }
+                rk.Close();
             }
 
             return (nRes);
@@ -632,6 +647,7 @@ namespace VCPEnable {
                         }
                     }
                 }
+                rk.Close();
             }
 
             return (nRes);

@@ -61,7 +61,12 @@ namespace EnableTortatiaVCP.Tests
                 ComportClass comports = new ComportClass(form);
                 form.Show();
                 List<string[][]> events = new List<string[][]>();
-                comports.ChangedComportsEvent = (current, added, removed) => { lock (events) events.Add(new[] { Ports(current), Ports(added), Ports(removed) }); };
+                bool offTheFormsThread = false;
+                comports.ChangedComportsEvent = (current, added, removed) =>
+                {
+                    offTheFormsThread |= form.InvokeRequired;
+                    events.Add(new[] { Ports(current), Ports(added), Ports(removed) });
+                };
                 events.Clear();
 
                 IntPtr header = Marshal.AllocHGlobal(12);
@@ -88,9 +93,34 @@ namespace EnableTortatiaVCP.Tests
                 TestRegistry.SendDeviceChange(form, TestRegistry.NodesChanged, IntPtr.Zero);
                 Stopwatch waited = Stopwatch.StartNew();
                 while (waited.ElapsedMilliseconds < 12000 && events.Count < 2)
+                {
+                    Application.DoEvents();
                     Thread.Sleep(50);
-                lock (events)
-                    Assert.Equal(new[] { new string[0], new[] { "7 FTDI" } }, events[1].Skip(1));
+                }
+                Assert.Equal(new[] { new string[0], new[] { "7 FTDI" } }, events[1].Skip(1));
+                Assert.False(offTheFormsThread);
+            }
+        }
+
+        [Fact]
+        public void HearsDeviceChangesOnAFormShownBeforeIt()
+        {
+            SeedPortMap();
+            using (Form form = new Form())
+            {
+                form.Show();
+                ComportClass comports = new ComportClass(form);
+                int changes = 0;
+                comports.ChangedComportsEvent = (current, added, removed) => changes++;
+                changes = 0;
+
+                TestRegistry.Port(@"\Device\VCP1", "COM7");
+                IntPtr header = Marshal.AllocHGlobal(12);
+                Marshal.WriteInt32(header, 12);
+                Marshal.WriteInt32(header, 4, (int)ComportClass.DeviceType.Port);
+                TestRegistry.SendDeviceChange(form, TestRegistry.Arrival, header);
+                Marshal.FreeHGlobal(header);
+                Assert.Equal(1, changes);
             }
         }
 

@@ -95,6 +95,7 @@ namespace EnableTortatiaVCP.Tests
             TestRegistry.Adapter("B", "0600", 16);
             using (Form form = new Form())
             {
+                form.Show();
                 VCPEnableClass vcp = new VCPEnableClass(form, AllOn, ConnectedOff);
                 List<int[]> events = new List<int[]>();
                 vcp.ChangedVCPEvent = (enabled, disabled) => events.Add(new[] { enabled, disabled });
