@@ -35,6 +35,22 @@ namespace EnableTortatiaVCP.Tests
             return ports.Select(p => p.ComNr + " " + p.ComType).ToArray();
         }
 
+        /// <summary>Windows' arrival broadcast, its header naming a device of the given type.</summary>
+        static void SendArrival(Form form, ComportClass.DeviceType type)
+        {
+            IntPtr header = Marshal.AllocHGlobal(12);
+            try
+            {
+                Marshal.WriteInt32(header, 12);
+                Marshal.WriteInt32(header, 4, (int)type);
+                TestRegistry.SendDeviceChange(form, TestRegistry.Arrival, header);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(header);
+            }
+        }
+
         [Fact]
         public void ListsThePortsWithTheirTypesAndHidesFilteredTypes()
         {
@@ -69,25 +85,14 @@ namespace EnableTortatiaVCP.Tests
                 };
                 events.Clear();
 
-                IntPtr header = Marshal.AllocHGlobal(12);
-                try
-                {
-                    TestRegistry.Port(@"\Device\VCP1", "COM7");
-                    Marshal.WriteInt32(header, 12);
-                    Marshal.WriteInt32(header, 4, (int)ComportClass.DeviceType.Volume);
-                    TestRegistry.SendDeviceChange(form, TestRegistry.Arrival, header);
-                    Assert.Empty(events);
+                TestRegistry.Port(@"\Device\VCP1", "COM7");
+                SendArrival(form, ComportClass.DeviceType.Volume);
+                Assert.Empty(events);
 
-                    Marshal.WriteInt32(header, 4, (int)ComportClass.DeviceType.Port);
-                    TestRegistry.SendDeviceChange(form, TestRegistry.Arrival, header);
-                    Assert.Single(events);
-                    Assert.Equal(7, events[0][0].Length);
-                    Assert.Equal(new[] { new[] { "7 FTDI" }, new string[0] }, events[0].Skip(1));
-                }
-                finally
-                {
-                    Marshal.FreeHGlobal(header);
-                }
+                SendArrival(form, ComportClass.DeviceType.Port);
+                Assert.Single(events);
+                Assert.Equal(7, events[0][0].Length);
+                Assert.Equal(new[] { new[] { "7 FTDI" }, new string[0] }, events[0].Skip(1));
 
                 Registry.LocalMachine.OpenSubKey(TestRegistry.PortMap, true).DeleteValue(@"\Device\VCP1");
                 TestRegistry.SendDeviceChange(form, TestRegistry.NodesChanged, IntPtr.Zero);
@@ -115,11 +120,7 @@ namespace EnableTortatiaVCP.Tests
                 changes = 0;
 
                 TestRegistry.Port(@"\Device\VCP1", "COM7");
-                IntPtr header = Marshal.AllocHGlobal(12);
-                Marshal.WriteInt32(header, 12);
-                Marshal.WriteInt32(header, 4, (int)ComportClass.DeviceType.Port);
-                TestRegistry.SendDeviceChange(form, TestRegistry.Arrival, header);
-                Marshal.FreeHGlobal(header);
+                SendArrival(form, ComportClass.DeviceType.Port);
                 Assert.Equal(1, changes);
             }
         }
