@@ -25,12 +25,12 @@ namespace EnableVCPTortatia {
             TmpConnect.Enable = true;
             TmpConnect.OnOff = true;
             TmpConnect.UseFilter = true;
-            TmpConnect.REV = 1280;
+            TmpConnect.REV = 0x500;
             EnableVCPFilterStatus TmpVCPFilter;
 
             TmpVCPFilter.Enable = false;
             TmpVCPFilter.OnOff = false;
-            TmpVCPFilter.REV = 1280;
+            TmpVCPFilter.REV = 0x500;
 
             InitializeComponent();
 
@@ -69,7 +69,7 @@ namespace EnableVCPTortatia {
         private void button3_Click(object sender, EventArgs e)
         {
 
-            int Ports = VCP.SetFilteredVCPPorts(true, 1280);
+            int Ports = VCP.SetFilteredVCPPorts(true, 0x500);
             if (Ports == 0)
                 return;
             if (Ports == 1)
