@@ -13,7 +13,6 @@ using System;
 using System.Security.Permissions;
 using Microsoft.Win32;
 using System.Windows.Forms;
-using System.Collections;
 using Message = System.Windows.Forms.Message;
 
 public enum TPortTypes {
@@ -453,9 +452,6 @@ namespace VCPEnable {
 
             bool found = false;
 
-            ArrayList al1 = new ArrayList();
-            al1.Clear();
-
             RegistryKey rk;
             rk = Registry.LocalMachine;
             rk = rk.OpenSubKey(FTDIBusMainKey);
@@ -565,9 +561,6 @@ namespace VCPEnable {
             bool found = false;
             int nRes = 0;
 
-            ArrayList al1 = new ArrayList();
-            al1.Clear();
-
             RegistryKey rk;
             rk = Registry.LocalMachine;
             rk = rk.OpenSubKey(FTDIBusMainKey);
@@ -614,9 +607,6 @@ namespace VCPEnable {
 
             bool found = false;
             int nRes = 0;
-
-            ArrayList al1 = new ArrayList();
-            al1.Clear();
 
             RegistryKey rk;
             rk = Registry.LocalMachine;
