@@ -207,38 +207,38 @@ namespace VCPEnable {
         /// 1, the event gets (2, 1).
         /// </summary>
         private void AutoCheckVCPs() {
-            int tmp = 0;
+            int ChangedPorts = 0;
             int EnabledPorts = 0;
             int DisabledPorts = 0;
 
             if (EnableAll.Enable) {
-                tmp = SetAllVCPPorts(EnableAll.OnOff);
+                ChangedPorts = SetAllVCPPorts(EnableAll.OnOff);
                 if (EnableAll.OnOff) {
-                    EnabledPorts += tmp;
+                    EnabledPorts += ChangedPorts;
                 } else {
-                    DisabledPorts += tmp;
+                    DisabledPorts += ChangedPorts;
                 }
             }
 
             if (EnableFiltered.Enable) {
-                tmp = SetFilteredVCPPorts(EnableFiltered.OnOff, EnableFiltered.REV);
+                ChangedPorts = SetFilteredVCPPorts(EnableFiltered.OnOff, EnableFiltered.REV);
                 if (EnableFiltered.OnOff) {
-                    EnabledPorts += tmp;
+                    EnabledPorts += ChangedPorts;
                 } else {
-                    DisabledPorts += tmp;
+                    DisabledPorts += ChangedPorts;
                 }
             }
 
             if (EnableConnected.Enable) {
                 if (EnableConnected.UseFilter) {
-                    tmp = SetConnectedVCPPorts(EnableConnected.OnOff, EnableConnected.REV);
+                    ChangedPorts = SetConnectedVCPPorts(EnableConnected.OnOff, EnableConnected.REV);
                 } else {
-                    tmp = SetConnectedVCPPorts(EnableConnected.OnOff);
+                    ChangedPorts = SetConnectedVCPPorts(EnableConnected.OnOff);
                 }
                 if (EnableConnected.OnOff) {
-                    EnabledPorts += tmp;
+                    EnabledPorts += ChangedPorts;
                 } else {
-                    DisabledPorts += tmp;
+                    DisabledPorts += ChangedPorts;
                 }
             }
 
@@ -322,7 +322,7 @@ namespace VCPEnable {
             object ov;
             uint cv = 0;
             int nv = 16;
-            bool flag = false;
+            bool revFound = false;
             regStore = Registry.LocalMachine;
             string RegString;
 
@@ -330,16 +330,16 @@ namespace VCPEnable {
             regStore = regStore.OpenSubKey(RegString);
 
             if (regStore != null) {
-                flag = false;
+                revFound = false;
                 ov = regStore.GetValue("HardwareID");
                 if (ov != null) {
                     // The cast expects a multi-string value; all entries are joined into one
                     // string so a single IndexOf search covers every ID.
-                    string tmp = String.Join("/r/n", (string[])ov);
-                    flag = (tmp.IndexOf("REV_" + REV.ToString("X4")) >= 0);
+                    string hardwareIds = String.Join("\r\n", (string[])ov);
+                    revFound = (hardwareIds.IndexOf("REV_" + REV.ToString("X4")) >= 0);
                 }
                 regStore.Close();
-                if (flag) {
+                if (revFound) {
                     ov = null;
                     regStore = Registry.LocalMachine;
                     // RegString now points at Device Parameters, so the write below goes to the
@@ -353,7 +353,7 @@ namespace VCPEnable {
                 }
 
                 // check current value.
-                if (flag && (ov != null)) {
+                if (revFound && (ov != null)) {
                     cv = Convert.ToUInt32(ov);
 
                     if (ov != null) {
@@ -388,7 +388,7 @@ namespace VCPEnable {
         /// </summary>
         public int EnableVCPPorts() {
             string[] subKeyNames = new string[0];
-            int int1 = 0;
+            int i = 0;
             int nRes = 0;
             RegistryKey rk;
 
@@ -400,8 +400,8 @@ namespace VCPEnable {
             }
 
             if (subKeyNames.Length > 0) {
-                for (int1 = 0; int1 < subKeyNames.Length; int1++) {
-                    if (SetVCPState(subKeyNames[int1], true)) {
+                for (i = 0; i < subKeyNames.Length; i++) {
+                    if (SetVCPState(subKeyNames[i], true)) {
                         nRes++;
                     }
                 }
@@ -416,7 +416,7 @@ namespace VCPEnable {
         /// </summary>
         public int DisableVCPPorts() {
             string[] subKeyNames = new string[0];
-            int int1 = 0;
+            int i = 0;
             int nRes = 0;
             RegistryKey rk;
 
@@ -428,8 +428,8 @@ namespace VCPEnable {
             }
 
             if (subKeyNames.Length > 0) {
-                for (int1 = 0; int1 < subKeyNames.Length; int1++) {
-                    if (SetVCPState(subKeyNames[int1], false)) {
+                for (i = 0; i < subKeyNames.Length; i++) {
+                    if (SetVCPState(subKeyNames[i], false)) {
                         nRes++;
                     }
                 }
@@ -445,10 +445,10 @@ namespace VCPEnable {
         /// </summary>
         public bool EnableSingleVCPPort() {
 
-            string st1;
-            int int1 = 0;
-            uint uint1 = 0;
-            object vt1;
+            string instanceName;
+            int i = 0;
+            uint count = 0;
+            object value;
 
             bool found = false;
 
@@ -458,27 +458,27 @@ namespace VCPEnable {
             if (rk != null) {
 
                 found = false;
-                int1 = 0;
+                i = 0;
 
-                vt1 = rk.GetValue("Count");
-                if (vt1 != null) {
+                value = rk.GetValue("Count");
+                if (value != null) {
                     found = true;
-                    uint1 = Convert.ToUInt32(vt1);
+                    count = Convert.ToUInt32(value);
                 }
                 if (found) {
                     // Indexes run from 0 to Count - 1; a missing numbered value is skipped rather
                     // than ending the loop.
-                    for (int1 = 0; int1 < uint1; int1++) {
-                        vt1 = rk.GetValue(int1.ToString());
-                        if (vt1 != null) {
-                            st1 = (string)vt1;
+                    for (i = 0; i < count; i++) {
+                        value = rk.GetValue(i.ToString());
+                        if (value != null) {
+                            instanceName = (string)value;
                             // Each pass of the loop removes everything up to and including the
                             // first backslash left, so "A\B\C" becomes "C", the instance subkey
                             // name.
-                            while (st1.IndexOf(@"\") >= 0) {
-                                st1 = st1.Remove(0, (st1.IndexOf(@"\") + 1));
+                            while (instanceName.IndexOf(@"\") >= 0) {
+                                instanceName = instanceName.Remove(0, (instanceName.IndexOf(@"\") + 1));
                             }
-                            if (SetVCPState(st1, true)) {
+                            if (SetVCPState(instanceName, true)) {
                                 rk.Close();
                                 return (true);
                             }
@@ -497,7 +497,7 @@ namespace VCPEnable {
         /// </summary>
         public int SetAllVCPPorts(bool OnOff) {
             string[] subKeyNames = new string[0];
-            int int1 = 0;
+            int i = 0;
             int nRes = 0;
             RegistryKey rk;
 
@@ -509,8 +509,8 @@ namespace VCPEnable {
             }
 
             if (subKeyNames.Length > 0) {
-                for (int1 = 0; int1 < subKeyNames.Length; int1++) {
-                    if (SetVCPState(subKeyNames[int1], OnOff)) {
+                for (i = 0; i < subKeyNames.Length; i++) {
+                    if (SetVCPState(subKeyNames[i], OnOff)) {
                         nRes++;
                     }
                 }
@@ -525,7 +525,7 @@ namespace VCPEnable {
         /// </summary>
         public int SetFilteredVCPPorts(bool OnOff, ushort REV) {
             string[] subKeyNames = new string[0];
-            int int1 = 0;
+            int i = 0;
             int nRes = 0;
             RegistryKey rk;
 
@@ -537,8 +537,8 @@ namespace VCPEnable {
             }
 
             if (subKeyNames.Length > 0) {
-                for (int1 = 0; int1 < subKeyNames.Length; int1++) {
-                    if (SetVCPState(subKeyNames[int1], OnOff, REV)) {
+                for (i = 0; i < subKeyNames.Length; i++) {
+                    if (SetVCPState(subKeyNames[i], OnOff, REV)) {
                         nRes++;
                     }
                 }
@@ -553,10 +553,10 @@ namespace VCPEnable {
         /// </summary>
         public int SetConnectedVCPPorts(bool OnOff) {
 
-            string st1;
-            int int1 = 0;
-            uint uint1 = 0;
-            object vt1;
+            string instanceName;
+            int i = 0;
+            uint count = 0;
+            object value;
 
             bool found = false;
             int nRes = 0;
@@ -567,22 +567,22 @@ namespace VCPEnable {
             if (rk != null) {
 
                 found = false;
-                int1 = 0;
+                i = 0;
 
-                vt1 = rk.GetValue("Count");
-                if (vt1 != null) {
+                value = rk.GetValue("Count");
+                if (value != null) {
                     found = true;
-                    uint1 = Convert.ToUInt32(vt1);
+                    count = Convert.ToUInt32(value);
                 }
                 if (found) {
-                    for (int1 = 0; int1 < uint1; int1++) {
-                        vt1 = rk.GetValue(int1.ToString());
-                        if (vt1 != null) {
-                            st1 = (string)vt1;
-                            while (st1.IndexOf(@"\") >= 0) {
-                                st1 = st1.Remove(0, (st1.IndexOf(@"\") + 1));
+                    for (i = 0; i < count; i++) {
+                        value = rk.GetValue(i.ToString());
+                        if (value != null) {
+                            instanceName = (string)value;
+                            while (instanceName.IndexOf(@"\") >= 0) {
+                                instanceName = instanceName.Remove(0, (instanceName.IndexOf(@"\") + 1));
                             }
-                            if (SetVCPState(st1, OnOff)) {
+                            if (SetVCPState(instanceName, OnOff)) {
                                 nRes++;
                             }
                         }
@@ -600,10 +600,10 @@ namespace VCPEnable {
         /// </summary>
         private int SetConnectedVCPPorts(bool OnOff, ushort REV) {
 
-            string st1;
-            int int1 = 0;
-            uint uint1 = 0;
-            object vt1;
+            string instanceName;
+            int i = 0;
+            uint count = 0;
+            object value;
 
             bool found = false;
             int nRes = 0;
@@ -614,24 +614,24 @@ namespace VCPEnable {
             if (rk != null) {
 
                 found = false;
-                int1 = 0;
+                i = 0;
 
-                vt1 = rk.GetValue("Count");
-                if (vt1 != null) {
+                value = rk.GetValue("Count");
+                if (value != null) {
                     found = true;
-                    uint1 = Convert.ToUInt32(vt1);
+                    count = Convert.ToUInt32(value);
                 }
                 if (found) {
-                    for (int1 = 0; int1 < uint1; int1++) {
-                        vt1 = rk.GetValue(int1.ToString());
-                        if (vt1 != null) {
-                            st1 = (string)vt1;
-                            while (st1.IndexOf(@"\") >= 0) {
-                                st1 = st1.Remove(0, (st1.IndexOf(@"\") + 1));
+                    for (i = 0; i < count; i++) {
+                        value = rk.GetValue(i.ToString());
+                        if (value != null) {
+                            instanceName = (string)value;
+                            while (instanceName.IndexOf(@"\") >= 0) {
+                                instanceName = instanceName.Remove(0, (instanceName.IndexOf(@"\") + 1));
                             }
                             // Each instance name taken from the list is checked against REV inside
                             // SetVCPState, so listed instances of other revisions are skipped.
-                            if (SetVCPState(st1, OnOff, REV)) {
+                            if (SetVCPState(instanceName, OnOff, REV)) {
                                 nRes++;
                             }
                         }
