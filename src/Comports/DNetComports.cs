@@ -507,7 +507,7 @@ namespace Comports
         private void FindComports()
         {
             int i;
-            bool OK, IsNew;
+            bool OK, StillPresent;
             TComPort[] tComports;
             TComPort[] tPrComports;
             ArrayList Ports;
@@ -602,8 +602,8 @@ namespace Comports
                     {
                         for (i = 0; i < tComports.Length; i++)
                         {
-                            IsNew = CurrentComPorts.Contains(tComports[i]);
-                            if (!IsNew)
+                            StillPresent = CurrentComPorts.Contains(tComports[i]);
+                            if (!StillPresent)
                             {
                                 RemovedPorts.Add(tComports[i]);
                             }
